@@ -340,7 +340,7 @@ namespace Intel_ME_Critical_FW_Update
                 new DoEvents().Do();
                 waitResult = WaitForSingleObject(execInfo.hProcess, 100u);
                 waitCount++;
-                if ((waitCount & 10) == 0)
+                if ((waitCount % 10) == 0)
                 {
                     tickCount++;
                     if (tickCount >= 180)
