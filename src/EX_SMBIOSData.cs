@@ -70,29 +70,18 @@ namespace Intel_ME_Critical_FW_Update
                 int length = data[offset + 1];
                 List<string> strings = new List<string>();
                 int pos = offset + length;
-                // An empty string set is two NULs; otherwise the set ends at the first empty string.
-                if (pos + 1 < data.Length && data[pos] == 0 && data[pos + 1] == 0)
+                while (pos < data.Length && data[pos] != 0)
                 {
-                    pos += 2;
-                }
-                else
-                {
-                    while (pos < data.Length)
+                    int end = Array.IndexOf(data, (byte)0, pos);
+                    if (end < 0)
                     {
-                        int end = Array.IndexOf(data, (byte)0, pos);
-                        if (end < 0)
-                        {
-                            end = data.Length;
-                        }
-                        if (end == pos)
-                        {
-                            pos++;
-                            break;
-                        }
-                        strings.Add(Encoding.ASCII.GetString(data, pos, end - pos));
-                        pos = end + 1;
+                        end = data.Length;
                     }
+                    strings.Add(Encoding.ASCII.GetString(data, pos, end - pos));
+                    pos = end + 1;
                 }
+                // The set ends with one more NUL; an empty set is two NULs.
+                pos += strings.Count == 0 ? 2 : 1;
 
                 if (type == 2 && length > 4)
                 {

@@ -11,11 +11,12 @@ public class LanguageTests
     public void EveryTextKeyIsInTheEnglishDictionary()
     {
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-        var defined = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "src", "MultiLang", "1033.xaml")).Root
+        string src = Path.Combine(AppContext.BaseDirectory, "src");
+        var defined = XDocument.Load(Path.Combine(src, "MultiLang", "1033.xaml")).Root
             .Elements().Select(e => (string)e.Attribute(x + "Key")).ToHashSet();
 
-        var code = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "src", "MainWindow.xaml.cs"));
-        var view = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "src", "MainWindow.xaml"));
+        var code = File.ReadAllText(Path.Combine(src, "MainWindow.xaml.cs"));
+        var view = File.ReadAllText(Path.Combine(src, "MainWindow.xaml"));
         var used = Regex.Matches(code, "TryFindResource\\(\"(\\w+)\"\\)")
             .Concat(Regex.Matches(view, "\\{DynamicResource (\\w+)\\}"))
             .Select(m => m.Groups[1].Value).ToList();
