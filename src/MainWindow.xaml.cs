@@ -76,6 +76,9 @@ namespace Intel_ME_Critical_FW_Update
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         private string strWindir = "";
         private string str = AppDomain.CurrentDomain.BaseDirectory;
         private string sMsg = "";
@@ -326,7 +329,12 @@ namespace Intel_ME_Critical_FW_Update
             execInfo.fMask = (uint)ShowCommands.SEE_MASK_NOCLOSEPROCESS;
             // The batch window stays hidden while the tool runs.
             execInfo.nShow = SW_HIDE;
-            ShellExecuteEx(ref execInfo);
+            bool launched = ShellExecuteEx(ref execInfo);
+            if (!launched)
+            {
+                sMsg = Convert.ToString(TryFindResource("T_FwUpdateFail"));
+                MessageBox.Show(sMsg);
+            }
 
             uint waitResult = WaitForSingleObject(execInfo.hProcess, 100u);
             int waitCount = 0;
@@ -352,9 +360,10 @@ namespace Intel_ME_Critical_FW_Update
                     }
                 }
             }
+            CloseHandle(execInfo.hProcess);
 
-            // A log line containing "Error" marks the update as failed. If no log exists at all,
-            // the run is treated as a success.
+            // A log line containing "Error" marks the update as failed. If the batch was started
+            // and left no log, the run is treated as a success.
             if (File.Exists(errorLogPath))
             {
                 try
@@ -395,7 +404,7 @@ namespace Intel_ME_Critical_FW_Update
             }
             else
             {
-                bSuccess = true;
+                bSuccess = launched;
             }
 
             if (File.Exists(batchPath))
@@ -407,6 +416,7 @@ namespace Intel_ME_Critical_FW_Update
             {
                 sMsg = "ME FW update no respond.";
                 Print(sMsg);
+                bSuccess = false;
             }
 
             try
@@ -422,8 +432,8 @@ namespace Intel_ME_Critical_FW_Update
                 MessageBox.Show(sMsg, "PELRAVEL ME FW Tool");
             }
 
-            // sMsg is also set by a timeout, by a log read failure or by Print failing. Any of
-            // these closes the window instead of offering a restart.
+            // sMsg is also set by a failed launch, a timeout, a log read failure or Print failing.
+            // Any of these closes the window instead of offering a restart.
             if (!string.IsNullOrEmpty(sMsg))
             {
                 Close();
