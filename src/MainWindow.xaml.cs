@@ -80,11 +80,11 @@ namespace Intel_ME_Critical_FW_Update
         private static extern bool CloseHandle(IntPtr hObject);
 
         private string strWindir = "";
-        private string str = AppDomain.CurrentDomain.BaseDirectory;
+        private string strBaseDir = AppDomain.CurrentDomain.BaseDirectory;
         private string sMsg = "";
         private string sFW = "";
         private string sfwname = "";
-        private string sfwversioin = "";
+        private string sfwversion = "";
         private int buttonmode = 1;
         private CultureInfo TheCulture = CultureInfo.InvariantCulture;
         private EX_SMBIOSData _SMBIOSData = new EX_SMBIOSData();
@@ -130,9 +130,9 @@ namespace Intel_ME_Critical_FW_Update
             {
                 // The update run reads error.log from the FWUpdate folder. This removes one in the
                 // base directory.
-                if (File.Exists(str + "error.log"))
+                if (File.Exists(strBaseDir + "error.log"))
                 {
-                    File.Delete(str + "error.log");
+                    File.Delete(strBaseDir + "error.log");
                 }
 
                 sFW = _SMBIOSData._SMBIOS_TYPE_8F.MEFW;
@@ -167,12 +167,12 @@ namespace Intel_ME_Critical_FW_Update
                                 // then ".bin". For "ME_16.1.30.bin" (14 characters) this takes 7
                                 // characters from index 3 and gives "16.1.30". A name shorter than
                                 // 7 characters makes Substring throw.
-                                sfwversioin = sfwname.Substring(3, sfwname.Length - 7);
+                                sfwversion = sfwname.Substring(3, sfwname.Length - 7);
                                 break;
                             }
                         }
 
-                        if (string.IsNullOrEmpty(sfwversioin))
+                        if (string.IsNullOrEmpty(sfwversion))
                         {
                             sMsg = "The specified bin file cannot be found.";
                             Print(sMsg);
@@ -180,12 +180,12 @@ namespace Intel_ME_Critical_FW_Update
                         else
                         {
                             bool parseFailed = false;
-                            run_newver.Text = sfwversioin;
+                            run_newver.Text = sfwversion;
                             Version currentVersion = new Version(sFW);
                             Version newVersion = new Version();
                             try
                             {
-                                newVersion = new Version(sfwversioin);
+                                newVersion = new Version(sfwversion);
                             }
                             catch
                             {
@@ -288,7 +288,7 @@ namespace Intel_ME_Critical_FW_Update
             tb_Msg2.Visibility = Visibility.Visible;
             progressBar.Visibility = Visibility.Visible;
 
-            string updateDir = str + "FWUpdate\\";
+            string updateDir = strBaseDir + "FWUpdate\\";
             string batchPath = updateDir + "Update.bat";
             // The writer below opens the batch file in append mode. Deleting it first keeps it to
             // a single command line.
@@ -424,7 +424,7 @@ namespace Intel_ME_Critical_FW_Update
                 // The outcome line is written to the log after every attempt, whether the update
                 // succeeded, failed or timed out.
                 string result = bUpdateFW ? (bSuccess ? "SUCCESS" : "FAIL") : "No update required";
-                Print(string.Format("Old FW Version : {0}, New FW Version : {1} : {2}", sFW, sfwversioin, result));
+                Print(string.Format("Old FW Version : {0}, New FW Version : {1} : {2}", sFW, sfwversion, result));
             }
             catch (IOException ex)
             {
