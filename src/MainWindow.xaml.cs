@@ -326,7 +326,7 @@ namespace Intel_ME_Critical_FW_Update
             execInfo.lpParameters = null;
             // Without this flag hProcess is not filled in, and the wait loop would have no process
             // handle to wait on.
-            execInfo.fMask = (uint)ShowCommands.SEE_MASK_NOCLOSEPROCESS;
+            execInfo.fMask = (uint)ShellExecuteMaskFlags.SEE_MASK_NOCLOSEPROCESS;
             // The batch window stays hidden while the tool runs.
             execInfo.nShow = SW_HIDE;
             bool launched = ShellExecuteEx(ref execInfo);
@@ -535,7 +535,7 @@ namespace Intel_ME_Critical_FW_Update
             public IntPtr hProcess;
         }
 
-        public enum ShowCommands : uint
+        public enum ShellExecuteMaskFlags : uint
         {
             SEE_MASK_CLASSNAME = 0x00000001,
             SEE_MASK_CLASSKEY = 0x00000003,
