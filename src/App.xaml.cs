@@ -1,8 +1,5 @@
 using System.Windows;
 
-using System.Management;
-
-
 namespace Intel_ME_Critical_FW_Update
 {
     /// <summary>
